@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 
 namespace DBToys
 {
-    class Mssql
+    public class Mssql
     {
         public static Hashtable SimpleQuery(string TableName, string Where, string OrderBy, string Columns)
         {

@@ -1,0 +1,7 @@
+namespace DBToys
+{
+    public static class Settings
+    {
+        public static string ConnectionString;
+    }
+}
