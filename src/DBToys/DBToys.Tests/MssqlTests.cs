@@ -81,4 +81,15 @@ public class MssqlTests
         Assert.True(Mssql.ExecuteSQL("SELECT 1").ContainsKey("Error"));
     }
 
+    [Fact]
+    public void ManyCallsInARowKeepAnswering()
+    {
+        Table("Many");
+        for (int i = 0; i < 101; i++)
+        {
+            Assert.Null(Mssql.InsertData("Many", new Hashtable { { "Score", i } })["Error"]);
+            Assert.Null(Mssql.InsertData("Many", new Hashtable { { "Name", "Bob" } }, "Name = 'Bob'", "Id")["Error"]);
+            Assert.Null(Mssql.UpdateData("Many", "WHERE Id = 1", new Hashtable { { "Score", i } })["Error"]);
+        }
+    }
 }

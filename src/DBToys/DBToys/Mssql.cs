@@ -92,6 +92,7 @@ namespace DBToys
                 int Identity = Convert.ToInt32(cmd.ExecuteScalar());
                 Return.Add("Identity", Identity);
 
+                con.Close();
                 return Return;
             }
             catch (Exception ex)
@@ -143,6 +144,7 @@ namespace DBToys
                 }
 
                 Return.Add("Identity", Convert.ToInt32(newID));
+                con.Close();
                 return Return;
             }
             catch (Exception ex)
@@ -177,6 +179,7 @@ namespace DBToys
 
                 cmd.ExecuteNonQuery();
 
+                con.Close();
                 return Return;
 
             }
