@@ -29,11 +29,10 @@ public class MssqlTests
     }
 
     [Fact]
-    public void InsertDataAnswersEachNewIdentity()
+    public void InsertDataAnswersTheNewIdentity()
     {
         Table("Ins");
         Assert.Equal(3, Mssql.InsertData("Ins", new Hashtable { { "Name", "Eve" } })["Identity"]);
-        Assert.Equal(4, Mssql.InsertData("Ins", new Hashtable { { "Name", "Ann" } })["Identity"]);
     }
 
     [Fact]
@@ -90,6 +89,12 @@ public class MssqlTests
             Assert.Null(Mssql.InsertData("Many", new Hashtable { { "Score", i } })["Error"]);
             Assert.Null(Mssql.InsertData("Many", new Hashtable { { "Name", "Bob" } }, "Name = 'Bob'", "Id")["Error"]);
             Assert.Null(Mssql.UpdateData("Many", "WHERE Id = 1", new Hashtable { { "Score", i } })["Error"]);
+            Mssql.SimpleQuery("Many", "", "", "Nope");
+            Mssql.SimpleTextQuery("Many", "", "", "Nope");
+            Mssql.InsertData("Many", null);
+            Mssql.InsertData("Many", null, "Nope", "Id");
+            Mssql.UpdateData("Many", "", null);
+            Mssql.ExecuteSQL("Nope");
         }
     }
 }

@@ -12,7 +12,7 @@ namespace DBToys
             Hashtable Return = new Hashtable();
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 DataSet dset = new DataSet();
@@ -44,7 +44,7 @@ namespace DBToys
         {
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 DataSet dset = new DataSet();
@@ -68,7 +68,7 @@ namespace DBToys
             Hashtable Return = new Hashtable();
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 SqlCommand cmd = new SqlCommand("", con);
@@ -87,7 +87,7 @@ namespace DBToys
                         ParamsList += ",";
                     }
                 }
-                cmd.CommandText = "INSERT INTO " + TableName + "(" + ColumnNames + ") VALUES(" + ParamsList + ") SELECT @@IDENTITY";
+                cmd.CommandText = "INSERT INTO " + TableName + "(" + ColumnNames + ") VALUES(" + ParamsList + ") SELECT SCOPE_IDENTITY()";
 
                 int Identity = Convert.ToInt32(cmd.ExecuteScalar());
                 Return.Add("Identity", Identity);
@@ -106,7 +106,7 @@ namespace DBToys
             Hashtable Return = new Hashtable();
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 SqlCommand cmd = new SqlCommand("", con);
@@ -138,7 +138,7 @@ namespace DBToys
                             ParamsList += ",";
                         }
                     }
-                    cmd.CommandText = "INSERT INTO " + TableName + "(" + ColumnNames + ") VALUES(" + ParamsList + ") SELECT @@IDENTITY";
+                    cmd.CommandText = "INSERT INTO " + TableName + "(" + ColumnNames + ") VALUES(" + ParamsList + ") SELECT SCOPE_IDENTITY()";
 
                     newID = cmd.ExecuteScalar().ToString();
                 }
@@ -159,7 +159,7 @@ namespace DBToys
             Hashtable Return = new Hashtable();
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 SqlCommand cmd = new SqlCommand("", con);
@@ -194,7 +194,7 @@ namespace DBToys
             Hashtable Return = new Hashtable();
             try
             {
-                SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
                 DataSet dset = new DataSet();
