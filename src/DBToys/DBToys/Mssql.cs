@@ -92,7 +92,6 @@ namespace DBToys
                 int Identity = Convert.ToInt32(cmd.ExecuteScalar());
                 Return.Add("Identity", Identity);
 
-                con.Close();
                 return Return;
             }
             catch (Exception ex)
@@ -144,7 +143,6 @@ namespace DBToys
                 }
 
                 Return.Add("Identity", Convert.ToInt32(newID));
-                con.Close();
                 return Return;
             }
             catch (Exception ex)
@@ -179,7 +177,6 @@ namespace DBToys
 
                 cmd.ExecuteNonQuery();
 
-                con.Close();
                 return Return;
 
             }
