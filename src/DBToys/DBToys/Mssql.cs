@@ -47,9 +47,6 @@ namespace DBToys
                 using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
 
-                DataSet dset = new DataSet();
-                DataTable dtable = new DataTable();
-
                 SqlCommand cmd = new SqlCommand("SELECT " + Columns + " FROM " + TableName + " " + Where + " " + OrderBy, con);
                 String result = cmd.ExecuteScalar().ToString();
 
@@ -193,9 +190,6 @@ namespace DBToys
             {
                 using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                 con.Open();
-
-                DataSet dset = new DataSet();
-                DataTable dtable = new DataTable();
 
                 SqlCommand cmd = new SqlCommand(SQLCommand, con);
                 Return.Add("Value", cmd.ExecuteScalar());
